@@ -4,6 +4,7 @@ using System.Net.Security;
 using System.Security.Cryptography;
 using System.Text;
 using RestSharp;
+using RestSharp.Authenticators;
 
 namespace taldario.AttachMe
 {
