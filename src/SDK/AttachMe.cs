@@ -21,7 +21,7 @@ namespace taldario.AttachMe
         }
 
         public AttachMe(String apiKey, String apiSecret)
-            : this(apiKey, apiSecret, "http://service.example/api/v1/")
+            : this(apiKey, apiSecret, "https://service.example/api/v1/")
         { }
 
         public bool TestApi()
