@@ -89,9 +89,7 @@ namespace taldario.AttachMe
             if (restResponse.ErrorException != null)
             {
                 const string message = "Error retrieving response.  Check inner details for more info.";
-                var gottaiApplicationExceptiion = new ApplicationException(message,
-                                                                           restResponse.ErrorException);
-                throw gottaiApplicationExceptiion;
+                throw new ApplicationException(message, restResponse.ErrorException);
             }
             return restResponse.Data;
         }
