@@ -29,9 +29,9 @@ namespace taldario.AttachMe
             var uri = client.BuildUri(request);
 
             authenticateHeader = authenticateHeader + ";method=" + request.Method.ToString() + ";path=" + uri.LocalPath;
-            var CS = CalculateHash(apiSecret, authenticateHeader);
+            var hash = CalculateHash(apiSecret, authenticateHeader);
 
-            request.AddHeader("X-Authenticate-Hash", CS);
+            request.AddHeader("X-Authenticate-Hash", hash);
         }
 
         private long UnixTimeNow()
